@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public enum AudioType { UNKNOWN, AIFF, IT, MOD, MPEG, OGGVORBIS, S3M, WAV, XM }
 
