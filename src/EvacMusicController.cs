@@ -16,7 +16,7 @@ internal class EvacMusicController : MonoBehaviour
     {
         Instance = this;
 
-        // [Ref:Q2]：障碍围墙播放bgm
+        // 障碍围墙播放bgm
         _source = gameObject.AddComponent<AudioSource>();
         _source.playOnAwake = false;
         _source.loop = true;

@@ -25,7 +25,7 @@ public class REPO_CustomLastSong : BaseUnityPlugin
         // Set before anything else so the static Logger, which reads Instance, can be used below.
         Instance = this;
 
-        // 确保插件不会被 ModDisabler 重新挂载到其他对象上。[Ref:Q3]：首次进游戏可能闪一下上个音乐
+        // 确保插件不会被 ModDisabler 重新挂载到其他对象上。首次进游戏可能闪一下上个音乐
         transform.parent = null;
         // Hidden and not saved so scene cleanup leaves the plugin object alone.
         gameObject.hideFlags = HideFlags.HideAndDontSave;
