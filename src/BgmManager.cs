@@ -71,7 +71,6 @@ internal static class BgmManager
         };
 
         HashSet<ConfigDefinition> seenDefinitions = new();
-        List<ConfigDefinition> toRemove;
 
         for (int i = 0; i < files.Length; i++)
         {
@@ -110,7 +109,7 @@ internal static class BgmManager
         }
 
         // 清理不存在文件的残留配置
-        toRemove = new List<ConfigDefinition>();
+        List<ConfigDefinition> toRemove = new();
         // Removal is deferred to a list because the config cannot change while being enumerated.
         foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kvp in _config)
         {
@@ -209,8 +208,7 @@ internal static class BgmManager
         if (string.IsNullOrEmpty(ext))
             return AudioType.UNKNOWN;
 
-        string lower = ext.ToLowerInvariant();
-        switch (lower)
+        switch (ext.ToLowerInvariant())
         {
             case ".wav":
                 return AudioType.WAV;

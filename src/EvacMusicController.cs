@@ -67,8 +67,7 @@ internal class EvacMusicController : MonoBehaviour
         {
             _source.clip = clip;
             // Out-of-range settings are clamped, e.g. 1.5 plays at 1 and -0.2 at 0.
-            float vol = REPO_CustomLastSong.EvacVolume != null ? Mathf.Clamp01(REPO_CustomLastSong.EvacVolume.Value) : 1f;
-            _source.volume = vol;
+            _source.volume = REPO_CustomLastSong.EvacVolume != null ? Mathf.Clamp01(REPO_CustomLastSong.EvacVolume.Value) : 1f;
             _source.Play();
             Active = true;
         }
